@@ -403,7 +403,6 @@ namespace VideoCorruptionDetection
             using (FolderBrowserDialog folderDialog = new FolderBrowserDialog())
             {
                 folderDialog.Description = "追加するフォルダを選択してください";
-                folderDialog.UseDescriptionForTitle = true;
                 if (folderDialog.ShowDialog() == DialogResult.OK)
                 {
                     AddFolderToList(folderDialog.SelectedPath);
@@ -420,7 +419,6 @@ namespace VideoCorruptionDetection
             using (FolderBrowserDialog folderDialog = new FolderBrowserDialog())
             {
                 folderDialog.Description = "破損ファイルの移動先（隔離先）フォルダを選択してください";
-                folderDialog.UseDescriptionForTitle = true;
                 if (folderDialog.ShowDialog() == DialogResult.OK)
                 {
                     destFolderPath = folderDialog.SelectedPath;
@@ -769,12 +767,10 @@ namespace VideoCorruptionDetection
                         FileName = ffmpegPath,
                         UseShellExecute = false,
                         RedirectStandardError = true,
+                        // The path is quoted, so a path with spaces reaches ffmpeg as one argument.
+                        Arguments = "-v error -i \"" + videoPath + "\" -f null -",
                         CreateNoWindow = true
                     };
-                    // ArgumentList passes each item as its own argument, so paths with spaces or
-                    // quotes reach ffmpeg unchanged without manual quoting.
-                    foreach (string arg in new[] { "-v", "error", "-i", videoPath, "-f", "null", "-" })
-                        process.StartInfo.ArgumentList.Add(arg);
 
                     var errorBuilder = new StringBuilder();
                     var lockObj = new object();
