@@ -64,6 +64,8 @@ namespace VideoCorruptionDetection
         /// already running are not paused.
         /// </summary>
         private readonly ManualResetEventSlim pauseEvent = new ManualResetEventSlim(true);
+        // Set by a close during a run. StartBtn_Click closes the form once that run has ended.
+        private bool closeAfterRun = false;
 
         /// <summary>
         /// Compared against Path.GetExtension without regard to case. For example, "clip.MP4" gives
@@ -349,6 +351,14 @@ namespace VideoCorruptionDetection
             // handler later cancels the close.
             SaveWindowPosition();
             base.OnFormClosing(e);
+            // A close during a run is put off and stops the run as the stop button does, so running
+            // ffmpeg is killed and no worker reaches a disposed form.
+            if (isRunning)
+            {
+                e.Cancel = closeAfterRun = true;
+                cts?.Cancel();
+                pauseEvent.Set();
+            }
         }
 
         private void CheckFFmpeg()
@@ -527,6 +537,7 @@ namespace VideoCorruptionDetection
             // The source is disposed but the field keeps its reference. The next run replaces it
             // before it is used.
             cts?.Dispose();
+            if (closeAfterRun) Close();
         }
 
         /// <summary>
